@@ -172,7 +172,7 @@ class ChatForm : Form {
             // drawn into the bitmap.
             Application.DoEvents();
             using (Bitmap bmp=new Bitmap(f.Width, f.Height))
-            { f.DrawToBitmap(bmp, new Rectangle(0,0,f.Width,f.Height)); bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png); }
+            { MainForm.Render(f, bmp); bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png); }
         }
     }
 }

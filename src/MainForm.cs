@@ -116,6 +116,7 @@ class MainForm : Form
         if (serverAddr != "") { Engine.E14.GameAddr = serverAddr; Engine.E14.Api = Api.Base = "http://" + serverAddr; }
         if (addr11 != "") { Engine.E11.GameAddr = addr11; Engine.E11.Api = "http://" + addr11; Engine.E11.Files = "http://" + addr11 + "/files/"; }
         this.serverAddr = Engine.E14.GameAddr;
+        Engine.E14.Files = ini.Get("files", Engine.E14.Files);
         GameSync.Base = Engine.E14.Files;
         lang = ini.Get("lang", "vi");
         try { photo = Image.FromStream(Assembly.GetExecutingAssembly().GetManifestResourceStream("bg.jpg")); }
@@ -151,6 +152,7 @@ class MainForm : Form
             Shown += (s, e) =>
             {
                 if (SelfTest != null) { RunSelfTest(); return; }
+                if (!Program.TestMode) EnsureDesktopShortcut();
                 CheckServerAsync();
                 StartupCheck();
                 (user.Box.Text == "" ? user.Box : pass.Box).Focus();
@@ -525,7 +527,7 @@ class MainForm : Form
         if (!inGame || snapshot) return;
         DialogResult r = AccountForm.Open(this, account, mailAddr, mailOk);
         if (r == DialogResult.Retry) { using (PasswordForm f = new PasswordForm(this, account)) f.ShowDialog(this); }
-        else if (r == DialogResult.Yes && EmailForm.Ask(this, account, loginPw, mailAddr))
+        else if (r == DialogResult.Abort && EmailForm.Ask(this, account, loginPw, mailAddr))
         {
             mailOk = true;
             if (!string.IsNullOrEmpty(EmailForm.LastEmail)) mailAddr = EmailForm.LastEmail;
@@ -696,6 +698,14 @@ class MainForm : Form
             g.DrawImage(frame, gearBtn.Left, gearBtn.Top - sz.Height - 4);
         }
         m.Dispose();
+    }
+
+    // Form.DrawToBitmap leaves out the child controls on Mono: draw the visible ones over it, bottom first
+    internal static void Render(Form f, Bitmap bmp)
+    {
+        f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
+        using (Graphics g = Graphics.FromImage(bmp))
+            for (int i = f.Controls.Count - 1; i >= 0; i--) if (f.Controls[i].Visible) DrawTree(f.Controls[i], g, f.Controls[i].Location);
     }
 
     // DrawToBitmap does not render controls hosted in a ToolStrip: draw the control tree manually
@@ -1148,7 +1158,7 @@ class MainForm : Form
         else
         {
             bigBtn.Text = btn; bigBtn.Icon = gl;
-            bigBtn.Style = en ? BtnStyle.Run : BtnStyle.Busy;
+            bigBtn.Style = en ? BtnStyle.Main : BtnStyle.Busy;
             bigBtn.Enabled = en; bigBtn.Font = Theme.F(700, 16);
             bigBtn.Progress = syncing ? progress : -1f;
             folderBtn.Enabled = true;
@@ -1742,7 +1752,7 @@ class MainForm : Form
             t.Stop();
             using (Bitmap bmp = new Bitmap(Width, Height))
             {
-                DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height));
+                Render(this, bmp);
                 bmp.Save(SelfTest, System.Drawing.Imaging.ImageFormat.Png);
             }
             File.WriteAllText(SelfTest + ".txt",
@@ -2363,6 +2373,32 @@ class MainForm : Form
             Engine.E11.GameDir = null;
             Choose("11");
             Say("Chưa có game trên máy này. Bấm \"Cài đặt Engine11\" (khoảng 3 GB), hoặc \"Thư mục\" nếu đã cài ở chỗ khác.", false);
+        }
+    }
+
+    // --snapshot VIEW PNG: vẽ một màn hình (dữ liệu mẫu) ra file PNG
+    public static void Snap(string view, string png)
+    {
+        switch (view)
+        {
+            case "account": case "accountlinked": case "accounttg": AccountForm.Snapshot(png, true, view); return;
+            case "password": PasswordForm.Snapshot(png); return;
+            case "register": RegisterForm.Snapshot(png); return;
+            case "chat": ChatForm.Snapshot(png); return;
+        }
+        string[] game = { "game", "game11", "game11a", "gameu", "friends", "friendsb", "friendsr" };
+        if (view != "login" && view != "gear" && !game.Contains(view)) throw new ArgumentException("unknown view: " + view);
+        using (MainForm m = new MainForm(true) { StartPosition = FormStartPosition.Manual, Location = new Point(-4000, -4000), ShowInTaskbar = false })
+        {
+            m.Show();
+            if (view != "login") m.SnapshotGame(view == "gear" ? "game" : view);
+            Application.DoEvents();
+            using (Bitmap bmp = new Bitmap(m.Width, m.Height))
+            {
+                Render(m, bmp);
+                if (view == "gear") m.SnapshotGear(bmp, true);
+                bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            }
         }
     }
 

@@ -34,7 +34,7 @@ internal class PasswordForm : SmallForm
                 Application.DoEvents();
                 using (Bitmap b = new Bitmap(f.Width, f.Height))
                 {
-                    f.DrawToBitmap(b, new Rectangle(0, 0, f.Width, f.Height));
+                    MainForm.Render(f, b);
                     b.Save(png, ImageFormat.Png);
                 }
             }

@@ -25,7 +25,7 @@ class RegisterForm : SmallForm
             Application.DoEvents();
             using (var bmp = new Bitmap(f.Width, f.Height))
             {
-                f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
+                MainForm.Render(f, bmp);
                 bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
             }
         }
