@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -24,8 +23,8 @@ internal static class GameSync
     public static List<Item> Manifest()
     {
         List<Item> list = new List<Item>();
-        foreach (Dictionary<string, object> f in List(Json(Get("manifest.json")), "files"))
-            list.Add(new Item { Path = Str(f, "path"), Size = Long(f, "size"), Md5 = Str(f, "md5").ToLowerInvariant() });
+        foreach (Dictionary<string, object> f in J.A(Json(Get("manifest.json")), "files"))
+            list.Add(new Item { Path = J.S(f, "path"), Size = J.L(f, "size"), Md5 = J.S(f, "md5").ToLowerInvariant() });
         return list;
     }
 
@@ -63,11 +62,11 @@ internal static class GameSync
             throw;
         }
         List<Pack> packs = new List<Pack>();
-        foreach (Dictionary<string, object> p in List(Json(json), "packs"))
+        foreach (Dictionary<string, object> p in J.A(Json(json), "packs"))
         {
             object o;
             List<string> files = p.TryGetValue("files", out o) && o is ArrayList ? ((ArrayList)o).OfType<string>().ToList() : new List<string>();
-            packs.Add(new Pack { Url = Str(p, "url"), Size = Long(p, "size"), Files = files });
+            packs.Add(new Pack { Url = J.S(p, "url"), Size = J.L(p, "size"), Files = files });
         }
         return packs;
     }
@@ -231,20 +230,4 @@ internal static class GameSync
     }
 
     static Dictionary<string, object> Json(string s) { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(s); }
-
-    static IEnumerable<Dictionary<string, object>> List(Dictionary<string, object> d, string key)
-    {
-        object o;
-        return d.TryGetValue(key, out o) && o is ArrayList ? ((ArrayList)o).OfType<Dictionary<string, object>>() : Enumerable.Empty<Dictionary<string, object>>();
-    }
-
-    static string Str(Dictionary<string, object> d, string k) { object v; return d.TryGetValue(k, out v) && v != null ? v.ToString() : ""; }
-
-    static long Long(Dictionary<string, object> d, string k)
-    {
-        object v;
-        if (!d.TryGetValue(k, out v) || v == null) return 0;
-        try { return Convert.ToInt64(v, CultureInfo.InvariantCulture); }
-        catch (Exception) { return 0; }
-    }
 }

@@ -33,8 +33,8 @@ internal class Updater
         this.dir = dir; this.gameDir = gameDir; this.manifestUrl = manifestUrl; this.progress = progress;
     }
 
-    public static string Id(Dictionary<string, object> p) { return Str(p, "id"); }
-    public static string Title(Dictionary<string, object> p) { return Str(p, "title"); }
+    public static string Id(Dictionary<string, object> p) { return Api.Str(p, "id"); }
+    public static string Title(Dictionary<string, object> p) { return Api.Str(p, "title"); }
 
     public static long Size(Dictionary<string, object> p)
     {
@@ -62,7 +62,7 @@ internal class Updater
         Pending = gameDir == null ? new List<Dictionary<string, object>>() : All.Where(p => !have.Contains(Id(p))).ToList();
 
         Dictionary<string, object> l = d.TryGetValue("launcher", out o) ? o as Dictionary<string, object> : null;
-        string ver = Str(l, "version");
+        string ver = Api.Str(l, "version");
         if (ver == "" || Compare(ver, Current) <= 0) return false;
         NewLauncher = ver;
         if (!AutoLauncher) return false;
@@ -70,7 +70,7 @@ internal class Updater
         // exe đang chạy không ghi đè được nhưng đổi tên được: dời sang .old rồi đặt bản mới vào
         string exe = Assembly.GetEntryAssembly().Location;
         string tmp = exe + ".new", old = exe + ".old";
-        Download(Resolve(Str(l, "url")), tmp, (got, len) =>
+        Download(Resolve(Api.Str(l, "url")), tmp, (got, len) =>
         {
             long pct = len > 0 ? got * 100 / len : 0;
             Say("Đang tải launcher mới… " + pct + "%", "Đang cập nhật… " + pct + "%");
@@ -92,7 +92,7 @@ internal class Updater
             try
             {
                 long b = before;
-                Download(Resolve(Str(p, "url")), tmp, (got, len) =>
+                Download(Resolve(Api.Str(p, "url")), tmp, (got, len) =>
                 {
                     if (len <= 0) len = Size(p);
                     long pct = Math.Min(100, (b + got) * 100 / total);
@@ -162,12 +162,6 @@ internal class Updater
     void Say(string text, string button) { if (progress != null) progress(text, button); }
 
     static string Mb(long b) { return (b / 1048576.0).ToString("0.#"); }
-
-    static string Str(Dictionary<string, object> d, string k)
-    {
-        object v;
-        return d != null && d.TryGetValue(k, out v) && v != null ? v.ToString() : "";
-    }
 
     // tải về file, báo tiến độ (đã tải, tổng) khoảng 4 lần mỗi giây
     static void Download(string url, string file, Action<long, long> step)
