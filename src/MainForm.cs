@@ -689,6 +689,8 @@ class MainForm : Form
         Size sz = m.PreferredSize;
         m.Size = sz;
         m.PerformLayout();
+        m.Show(-4000, -4000); // Mono draws the items only once the menu has been shown
+        Application.DoEvents();
         using (Bitmap frame = new Bitmap(sz.Width, sz.Height))
         using (Graphics g = Graphics.FromImage(bmp))
         {

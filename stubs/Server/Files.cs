@@ -40,11 +40,12 @@ class GameFiles
 
     public int Count { get { return packs.Count; } }
 
-    // ghi chép của launcher và file tạm không phải file game
+    // file launcher tự ghi (nhật ký, cấu hình, bản ngôn ngữ đang dùng) và file tạm không phải file game
     static bool Served(string r)
     {
         string n = r.Substring(r.LastIndexOf('/') + 1).ToLowerInvariant();
-        return n != "fifazf.log" && n != "graphics.ini" && n != "o3patches.txt" && !n.EndsWith(".part");
+        return n != "fifazf.log" && n != "graphics.ini" && n != "o3patches.txt" && !n.EndsWith(".part")
+            && n != "languagestring_tha.json" && n != "languagestring_tha.orig.json";
     }
 
     string Full(string rel) { return Path.Combine(new[] { dir }.Concat(rel.Split('/')).ToArray()); }
