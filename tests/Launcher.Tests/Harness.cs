@@ -36,6 +36,16 @@ sealed class Stand : IDisposable
     }
 
     public string Url { get { return "http://127.0.0.1:" + Port; } }
+
+    // launcher.ini lines that point a launcher at this server
+    public string Ini
+    {
+        get
+        {
+            return "server=127.0.0.1:" + Port + "\nserver11=127.0.0.1:" + Port11 + "\nupdate=" + Url + "/files/update.json\nnews="
+                + Url + "/files/news.json\nsocial=" + Url + "/social/\nfiles=" + Url + "/files/game/\n";
+        }
+    }
     public string[] Lines { get { lock (lines) return lines.ToArray(); } }
 
     // the line that contains text, waiting (and pumping the UI) until it comes
@@ -74,9 +84,7 @@ static class Ui
     {
         Program.TestMode = true;
         Environment.SetEnvironmentVariable("O3_TEST_NOBROWSER", "1");
-        File.WriteAllText(Program.SettingsFile(Dir), "server=127.0.0.1:" + s.Port + "\nserver11=127.0.0.1:" + s.Port11
-            + "\nupdate=" + s.Url + "/files/update.json\nnews=" + s.Url + "/files/news.json\nsocial=" + s.Url + "/social/\nfiles="
-            + s.Url + "/files/game/\n" + ini);
+        File.WriteAllText(Program.SettingsFile(Dir), s.Ini + ini);
         Engine.E14.GameDir = Engine.E11.GameDir = null;
         MainForm m = new MainForm(false);
         m.Show();
