@@ -214,6 +214,7 @@ class NoticePanel : Form
         }
         ClientSize = new Size(W, Math.Min(h, MaxH) + 2);
         box.Size = new Size(W - 2, ClientSize.Height - 2);
+        Shown += (s, e) => Activate();
         Deactivate += (s, e) => Close();
     }
 
