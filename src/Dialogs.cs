@@ -6,9 +6,29 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
+// Nền chung của các cửa sổ nhỏ: không viền hệ thống, nền tối, viền 1px tự vẽ.
+class DarkForm : Form
+{
+    protected DarkForm()
+    {
+        FormBorderStyle = FormBorderStyle.None;
+        StartPosition = FormStartPosition.CenterParent;
+        ShowInTaskbar = false;
+        KeyPreview = true;
+        DoubleBuffered = true;
+        BackColor = Theme.Bg; ForeColor = Theme.Fg; Font = Theme.F(400, 14);
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        base.OnPaint(e);
+        using (var pen = new Pen(Theme.FieldLine)) e.Graphics.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
+    }
+}
+
 // Khung chung cho các hộp thoại nhỏ (tài khoản, đổi mật khẩu, đăng ký, xác thực email):
 // không viền hệ thống, tiêu đề tự vẽ, kéo bằng dải trên cùng, Esc để đóng.
-class SmallForm : Form
+class SmallForm : DarkForm
 {
     const int W = 352, HeadH = 58;
     protected readonly MainForm main;
@@ -26,12 +46,6 @@ class SmallForm : Form
         main = m;
         this.title = title;
         Text = title;
-        FormBorderStyle = FormBorderStyle.None;
-        StartPosition = FormStartPosition.CenterParent;
-        ShowInTaskbar = false;
-        KeyPreview = true;
-        DoubleBuffered = true;
-        BackColor = Theme.Bg; ForeColor = Theme.Fg; Font = Theme.F(400, 14);
         ClientSize = new Size(W, 200);
 
         var close = new IconButton(Glyph.Close, Theme.Bg) { Location = new Point(W - 48, 12), Size = new Size(36, 36) };
@@ -83,12 +97,11 @@ class SmallForm : Form
         var g = e.Graphics;
         using (var f = Theme.F(700, 20))
             TextRenderer.DrawText(g, title, f, new Point(36, 30), Theme.Fg, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-        using (var pen = new Pen(Theme.FieldLine)) g.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
     }
 }
 
 // Hộp hỏi/xác nhận: biểu tượng tròn, tiêu đề, nội dung, nút chính + nút "Đóng".
-class UpdateDialog : Form
+class UpdateDialog : DarkForm
 {
     const int W = 400, Pad = 32;
     readonly Glyph glyph;
@@ -102,21 +115,15 @@ class UpdateDialog : Form
     {
         this.glyph = glyph;
         Text = title;
-        FormBorderStyle = FormBorderStyle.None;
-        StartPosition = FormStartPosition.CenterParent;
-        ShowInTaskbar = false;
-        KeyPreview = true;
-        DoubleBuffered = true;
-        BackColor = Theme.Bg; ForeColor = Theme.Fg; Font = Theme.F(400, 14);
 
         int w = W - 2 * Pad, top = glyph == Glyph.None ? Pad : Pad + 60;
         var tf = Theme.F(700, 18);
         var t = new Label { Text = title, Font = tf, ForeColor = Theme.Fg, UseMnemonic = false,
-            Location = new Point(Pad, top), Size = new Size(w, Measure(title, tf, w)) };
+            Location = new Point(Pad, top), Size = new Size(w, NoticePanel.Measure(title, tf, w)) };
         top = t.Bottom + 10;
         var bf = Theme.F(400, 14);
         var b = new Label { Text = text, Font = bf, ForeColor = Theme.Muted, UseMnemonic = false,
-            Location = new Point(Pad, top), Size = new Size(w, Measure(text, bf, w)) };
+            Location = new Point(Pad, top), Size = new Size(w, NoticePanel.Measure(text, bf, w)) };
         top = b.Bottom + 24;
 
         int bw = (w - 10) / 2;
@@ -130,11 +137,6 @@ class UpdateDialog : Form
         ClientSize = new Size(W, top + 46 + 28);
     }
 
-    static int Measure(string s, Font f, int w)
-    {
-        return TextRenderer.MeasureText(s ?? "", f, new Size(w, int.MaxValue),
-            TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height + 4;
-    }
 
     protected override bool ProcessCmdKey(ref Message m, Keys keyData)
     {
@@ -153,23 +155,18 @@ class UpdateDialog : Form
             using (var br = new SolidBrush(Color.FromArgb(36, c))) g.FillEllipse(br, Pad, Pad, 44, 44);
             Theme.DrawGlyph(g, glyph, new RectangleF(Pad + 12, Pad + 12, 20, 20), c, 2f);
         }
-        g.SmoothingMode = SmoothingMode.None;
-        using (var pen = new Pen(Theme.FieldLine)) g.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
     }
 }
 
 // Ô thông báo bật ra dưới chuông: mỗi dòng { id, date, tag, title, body, url }, mới nhất trước.
-class NoticePanel : Form
+class NoticePanel : DarkForm
 {
     const int W = 360, MaxH = 440, Pad = 18;
 
     public NoticePanel(List<string[]> notices, Action<string> open)
     {
-        FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.Manual;
-        ShowInTaskbar = false;
-        DoubleBuffered = true;
-        BackColor = Theme.Card; ForeColor = Theme.Fg; Font = Theme.F(400, 14);
+        BackColor = Theme.Card;
 
         var box = new Panel { AutoScroll = true, Location = new Point(1, 1), BackColor = Theme.Card };
         Controls.Add(box);
@@ -223,16 +220,11 @@ class NoticePanel : Form
         return 36 + Measure(n[3], tf, w) + 4 + Measure(n[4], bf, w) + 14;
     }
 
-    static int Measure(string s, Font f, int w)
+    // chiều cao chữ xuống dòng trong bề rộng w; chuỗi rỗng không chiếm chỗ
+    internal static int Measure(string s, Font f, int w)
     {
         if (string.IsNullOrEmpty(s)) return 0;
         return TextRenderer.MeasureText(s, f, new Size(w, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height + 2;
-    }
-
-    protected override void OnPaint(PaintEventArgs e)
-    {
-        base.OnPaint(e);
-        using (var pen = new Pen(Theme.FieldLine)) e.Graphics.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
     }
 }
 

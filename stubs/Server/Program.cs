@@ -10,7 +10,7 @@ using System.Threading;
 using System.Web.Script.Serialization;
 
 // STAND-IN for the launcher server, the social server and the home site, which can't be reached here.
-// One console program: an HttpListener on 127.0.0.1 speaking ../shared/PROTOCOL.md from in-memory state
+// One console program: an HttpListener on 127.0.0.1 speaking the calls the launcher makes (src/), from in-memory state
 // (accounts, codes, friends, messages, events). Nothing is mailed: codes are printed on the output.
 //   --port N: /launcher/ (accounts), /social/ (friends, chat), /files/ (news, update.json, patches, game files)
 //   --port11 M: the Engine11 server (/launcher/status, /launcher/login for --admins only, /files/ = --game11)
