@@ -45,7 +45,7 @@ class GameFiles
     {
         string n = r.Substring(r.LastIndexOf('/') + 1).ToLowerInvariant();
         return n != "fifazf.log" && n != "graphics.ini" && n != "o3patches.txt" && !n.EndsWith(".part")
-            && n != "languagestring_tha.json" && n != "languagestring_tha.orig.json";
+            && n != "languagestring_tha.json";
     }
 
     string Full(string rel) { return Path.Combine(new[] { dir }.Concat(rel.Split('/')).ToArray()); }
@@ -163,7 +163,9 @@ static class Files
         {
             string ext = Path.Combine(dir, "data", "ui", "external");
             Directory.CreateDirectory(ext);
-            File.WriteAllText(Path.Combine(ext, "LANGUAGESTRING_THA.json"), "{\"lang\":\"th\",\"PLAY\":\"เล่น\",\"EXIT\":\"ออก\"}\n", enc);
+            // bản tiếng Thái gốc: .orig.json được phục vụ (MainForm.ApplyLanguage đọc nó cho "th"), .json là bản đang dùng
+            foreach (string f in new[] { "LANGUAGESTRING_THA.json", "LANGUAGESTRING_THA.orig.json" })
+                File.WriteAllText(Path.Combine(ext, f), "{\"lang\":\"th\",\"PLAY\":\"เล่น\",\"EXIT\":\"ออก\"}\n", enc);
             File.WriteAllText(Path.Combine(ext, "LANGUAGESTRING_THA.vi.json"), "{\"lang\":\"vi\",\"PLAY\":\"Chơi\",\"EXIT\":\"Thoát\"}\n", enc);
             File.WriteAllText(Path.Combine(ext, "LANGUAGESTRING_THA.en.json"), "{\"lang\":\"en\",\"PLAY\":\"Play\",\"EXIT\":\"Exit\"}\n", enc);
             File.WriteAllText(Path.Combine(dir, "buttonDataXenon.ini"), "// gamepad aliases (stand-in)\r\n"

@@ -201,13 +201,21 @@ public class GameTests
     {
         using (Stand s = new Stand("--game {tmp}/game --make-game 20 --user alice:alice123"))
         {
-            string d = Copy(Path.Combine(s.Tmp, "game"), Path.Combine(s.Tmp, "mine"));
-            MainForm m = Ui.Login(s, "alice", "alice123", "game_dir=" + d);
+            string game = Path.Combine(s.Tmp, "game"), d = Directory.CreateDirectory(Path.Combine(s.Tmp, "inst")).FullName;
+            MainForm m = Ui.Login(s, "alice", "alice123");
+            List<string> said = Said(m);
+            Ui.Call(m, "StartInstall", d); // the game folder holds only what the server serves
+            W(m, s, () => said.Any(t => t.StartsWith("Đã cài xong")) && !Ui.Get<bool>(m, "syncing"), "install");
             ContextMenuStrip gear = (ContextMenuStrip)Ui.Call(m, "BuildGearMenu");
-            gear.Items.OfType<ToolStripMenuItem>().First(x => x.Text == "Ngôn ngữ trong game: English").PerformClick();
-            Settings ini = new Settings(Program.SettingsFile(Ui.Dir));
-            Assert.Equal("en", ini.Get("lang", ""));
-            Assert.Equal(File.ReadAllBytes(Ext(d, ".en.json")), File.ReadAllBytes(Ext(d, ".json")));
+            foreach (string[] l in new[] { new[] { "ภาษาไทย", "th", ".json" }, new[] { "English", "en", ".en.json" } })
+            {
+                gear.Items.OfType<ToolStripMenuItem>().First(x => x.Text == "Ngôn ngữ trong game: " + l[0]).PerformClick();
+                Assert.Equal(l[1], new Settings(Program.SettingsFile(Ui.Dir)).Get("lang", ""));
+                Assert.Equal(File.ReadAllBytes(Ext(game, l[2])), File.ReadAllBytes(Ext(d, ".json")));
+            }
+            gear.Items.Cast<ToolStripItem>().First(x => x.Text == "Kiểm tra cập nhật").PerformClick();
+            Idle(m, s);
+            Assert.Equal("Chơi Engine14", Btn(m)); // the language files written are not taken for an update
 
             Control host = gear.Items.OfType<ToolStripControlHost>().Single().Control;
             Ui.Click(Ui.All(host).OfType<CheckRow>().Single(c => c.Text == "Toàn màn hình"));
