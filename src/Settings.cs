@@ -84,15 +84,7 @@ static class Api
             return json.Deserialize<Dictionary<string, object>>(sr.ReadToEnd());
     }
 
-    public static bool Ok(Dictionary<string, object> d)
-    {
-        object v;
-        return d != null && d.TryGetValue("result", out v) && v is bool && (bool)v;
-    }
+    public static bool Ok(Dictionary<string, object> d) { return J.B(d, "result"); }
 
-    public static string Str(Dictionary<string, object> d, string key)
-    {
-        object v;
-        return d != null && d.TryGetValue(key, out v) && v != null ? v.ToString() : "";
-    }
+    public static string Str(Dictionary<string, object> d, string key) { return J.S(d, key); }
 }

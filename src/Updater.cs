@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -36,13 +34,7 @@ internal class Updater
     public static string Id(Dictionary<string, object> p) { return Api.Str(p, "id"); }
     public static string Title(Dictionary<string, object> p) { return Api.Str(p, "title"); }
 
-    public static long Size(Dictionary<string, object> p)
-    {
-        object v;
-        if (p == null || !p.TryGetValue("size", out v) || v == null) return 0;
-        try { return Convert.ToInt64(v, CultureInfo.InvariantCulture); }
-        catch (Exception) { return 0; }
-    }
+    public static long Size(Dictionary<string, object> p) { return J.L(p, "size"); }
 
     // true = launcher mới đã vào chỗ và đã chạy: chương trình phải thoát
     public bool Run()
@@ -55,13 +47,12 @@ internal class Updater
             json = wc.DownloadString(manifestUrl + (manifestUrl.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks);
         }
         Dictionary<string, object> d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
-        object o;
         All.Clear();
-        if (d.TryGetValue("patches", out o) && o is ArrayList) All.AddRange(((ArrayList)o).OfType<Dictionary<string, object>>());
+        All.AddRange(J.A(d, "patches"));
         List<string> have = Installed(gameDir);
         Pending = gameDir == null ? new List<Dictionary<string, object>>() : All.Where(p => !have.Contains(Id(p))).ToList();
 
-        Dictionary<string, object> l = d.TryGetValue("launcher", out o) ? o as Dictionary<string, object> : null;
+        Dictionary<string, object> l = J.D(d, "launcher");
         string ver = Api.Str(l, "version");
         if (ver == "" || Compare(ver, Current) <= 0) return false;
         NewLauncher = ver;

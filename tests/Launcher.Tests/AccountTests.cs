@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-// Jobs 2-7 and 16: log in, register, password, email, launcher update, news, log out.
+// Log in, register, password, email, launcher update, news, log out.
 public class AccountTests
 {
     Exception fault;
@@ -34,7 +34,6 @@ public class AccountTests
 
     static string Status(MainForm m) { return Ui.Get<Label>(m, "status").Text; }
 
-    // job 2
     [Fact]
     public void LoginShowsGameView()
     {
@@ -48,7 +47,7 @@ public class AccountTests
         }
     }
 
-    // job 2 refusals, and the rule that a server refusal for an old launcher asks for the update
+    // log-in refusals, and the rule that a server refusal for an old launcher asks for the update
     [Fact]
     public void LoginRefusals()
     {
@@ -80,7 +79,7 @@ public class AccountTests
         }
     }
 
-    // job 3; the single-letter domain passes the server's check, so only the form's own check stops it
+    // the single-letter domain passes the server's check, so only the form's own check stops it
     [Fact]
     public void RegisterWithEmailedCode()
     {
@@ -110,7 +109,7 @@ public class AccountTests
         }
     }
 
-    // job 4: from the login link (alice), then from the account dialog (bob)
+    // from the login link (alice), then from the account dialog (bob)
     [Fact]
     public void ChangePassword()
     {
@@ -150,7 +149,6 @@ public class AccountTests
         }
     }
 
-    // job 5
     [Fact]
     public void VerifyEmailAfterLogin()
     {
@@ -175,7 +173,7 @@ public class AccountTests
         finally { Environment.SetEnvironmentVariable("O3_TEST_EMAIL", null); }
     }
 
-    // job 6 (never Reload: it would replace the running exe)
+    // never Reload: it would replace the running exe
     [Fact]
     public void LauncherUpdateOfferedAtStart()
     {
@@ -192,7 +190,6 @@ public class AccountTests
         }
     }
 
-    // job 7
     [Fact]
     public void NewsBannerAndNoticesBell()
     {
@@ -222,7 +219,6 @@ public class AccountTests
         }
     }
 
-    // job 16
     [Fact]
     public void LogoutReturnsToLogin()
     {

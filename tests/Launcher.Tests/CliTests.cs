@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
-// Job 17 (--snapshot, --selftest, --pads as their own processes) and the rules of Api and Settings.
+// The command-line modes (--snapshot, --selftest, --pads as their own processes) and the rules of Api and Settings.
 public class CliTests
 {
     // mono Launcher.exe ARGS in dir, the test run's DISPLAY inherited; stdout, after a zero exit

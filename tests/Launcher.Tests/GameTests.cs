@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
-// Jobs 8-12 (install, patches and repair, play, Engine11, gear menu) and the rules they rest on.
+// Install, patches and repair, play, Engine11, gear menu, and the rules they rest on.
 public class GameTests
 {
     const string Oem = @"System\CurrentControlSet\Control\MediaProperties\PrivateProperties\Joystick\OEM\";
