@@ -12,7 +12,7 @@ class AccountForm : SmallForm
 
     readonly PillButton tg;
     readonly Label tgMsg, tgVal, tgAct;
-    bool tgOpen;
+    bool tgOpen, tgJoin;
     System.Windows.Forms.Timer tgPoll;
     DateTime tgPollEnd;
 
@@ -210,6 +210,7 @@ class AccountForm : SmallForm
             (exp > 0 ? ", hạn đến " + Social.Local(exp).ToString("HH:mm dd/MM") : "") + ".";
         // After the invite, the form polls so it can switch the button to "open group" once the
         // status reports in_group.
+        tgJoin = true;
         PollTg();
     }
 
@@ -242,9 +243,9 @@ class AccountForm : SmallForm
             tgMsg.Text = tgOpen ? "Đã liên kết, đang ở trong nhóm." :
                          linked ? TgHint : TgHintNew;
         }
-        // Polling exists only to notice that linking finished, so it stops at the first linked
-        // status. Otherwise it stops when the deadline set in PollTg passes.
-        if (linked && tgPoll != null) tgPoll.Stop();
+        // Polling notices that linking finished, so it stops at the first linked status; after an
+        // invite it waits for in_group too. Otherwise it stops when the deadline set in PollTg passes.
+        if (linked && (inGroup || !tgJoin) && tgPoll != null) tgPoll.Stop();
     }
 
     void LinkResult(Dictionary<string, object> r, bool open)

@@ -18,6 +18,7 @@ class Account
     public readonly List<Ev> Events = new List<Ev>();
     public long Dropped;   // id lớn nhất của sự kiện đã bỏ khỏi Events
     public bool TgLinked, TgInGroup;
+    public int TgJoin;   // số lần hỏi trạng thái còn lại tới lúc vào nhóm sau khi mở link mời
 }
 
 static class Accounts

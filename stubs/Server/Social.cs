@@ -78,11 +78,13 @@ static class SocialApi
                     return R(Program.Ok("results", Accounts.All.Keys.Where(n => n != me && n.Contains(qq))
                         .OrderBy(n => n != qq).ThenBy(n => n, StringComparer.Ordinal).Take(20)
                         .Select(n => Program.Obj("name", n, "relation", Relation(a, n))).ToList()));
-                case "telegram": return R(Tg(a, Program.Ok()));
+                case "telegram":
+                    if (a.TgJoin > 0 && --a.TgJoin == 0) a.TgInGroup = true;
+                    return R(Tg(a, Program.Ok()));
                 case "telegram/invite":
                     // Telegram là dịch vụ đăng nhập bên ngoài: đây chỉ là bản đứng thay, link không dẫn tới nhóm thật
                     if (a.TgInGroup) return R(Program.Fail("Bạn đã ở trong nhóm Telegram. Bấm Liên kết ở trên để nối tài khoản.", "joined", true));
-                    a.TgInGroup = true;
+                    a.TgJoin = 2;   // người dùng vào nhóm một lúc sau khi mở link: lần hỏi trạng thái thứ hai thấy đã vào
                     Program.Say("telegram invite " + me);
                     return R(Program.Ok("link", "https://t.me/+" + Program.Hex(8), "expires_at", Program.Now() + 86400));
                 case "telegram/link":
