@@ -429,8 +429,9 @@ internal class FriendList : Control
     protected override void OnMouseClick(MouseEventArgs e)
     {
         base.OnMouseClick(e);
-        // Clicks on the scrollbar strip never reach a row, even when a row lies under it.
-        if (OnBar(e.Location)) return;
+        // Clicks on the scrollbar strip never reach a row, even when a row lies under it, and nor
+        // does the release that ends a thumb drag (the click comes before OnMouseUp).
+        if (dragY >= 0 || OnBar(e.Location)) return;
 
         Row r = HitRow(e.Y);
         if (r == null || r.Kind == "note" || r.Kind == "empty") return;

@@ -274,6 +274,11 @@ public class SocialTests
             ClickAt(fl, 60, "head:blocked", 15);
             Assert.Equal("head:recent conv:bob head:msgreq head:friends head:requests in:carol out:dan head:blocked blocked:mal", Kinds(fl));
             Assert.Equal(new[] { "accept carol" }, acts);
+            fl.Height = 200;   // the scrollbar thumb is dragged and released over a header: the release toggles nothing
+            Ui.Call(fl, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, fl.Width - 4, 20, 0));
+            ClickAt(fl, 60, "head:requests", 15);
+            Ui.Call(fl, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 60, 15, 0));
+            Assert.Equal("head:recent conv:bob head:msgreq head:friends head:requests in:carol out:dan head:blocked blocked:mal", Kinds(fl));
         }
     }
 
