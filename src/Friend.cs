@@ -66,9 +66,9 @@ class ChatForm : Form {
             // While a send is pending, typing does not clear the status line.
             if (sending) return;
             // The counter only appears past 400 characters and turns red at the 500 limit set by
-            // MaxLength.
+            // MaxLength. Below that it clears, red or not, while a red send error stays.
             if (input.TextLength>400) Info((input.TextLength)+"/500", input.TextLength>=500);
-            else if (info.ForeColor!=Theme.Red) Info("",false); };
+            else if (info.ForeColor!=Theme.Red || info.Text.EndsWith("/500")) Info("",false); };
         sendBtn.Click+=delegate{ Send(); };
 
         MouseDown+=delegate(object s, MouseEventArgs e){

@@ -73,6 +73,7 @@ class MainForm : Form
     readonly NewsCard[] cards = new NewsCard[4];
     PillButton bigBtn, homeBtn, forumBtn, folderBtn;
     IconButton gearBtn;
+    ContextMenuStrip gearMenu;
     bool inGame;
     float progress = -1f;
     string speed = "";
@@ -623,7 +624,9 @@ class MainForm : Form
 
     void GearMenu(Control at)
     {
-        ContextMenuStrip m = BuildGearMenu();
+        // Each click builds a new menu, so the previous one, closed by now, is released first.
+        if (gearMenu != null) { gearMenu.Dispose(); gearMenu.Font.Dispose(); }
+        ContextMenuStrip m = gearMenu = BuildGearMenu();
         m.Show(at, new Point(0, -m.PreferredSize.Height - 4));
     }
 
@@ -1662,13 +1665,13 @@ class MainForm : Form
                 Say("Game đã thoát.", false);
             });
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             checking = false;
             busy = null;
             running = false;
             UpdateGameUi();
-            Say("Không kết nối được máy chủ. Kiểm tra mạng rồi thử lại.", true);
+            Say(ex is WebException ? "Không kết nối được máy chủ. Kiểm tra mạng rồi thử lại." : "Không vào được game: " + ex.Message, true);
         }
     }
 

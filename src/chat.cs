@@ -154,6 +154,7 @@ class ChatView : Control {
     public bool More, Loading;
     public event Action LoadOlder;
     int scroll, total;
+    ContextMenuStrip menu;
 
     public ChatView() {
         SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
@@ -298,7 +299,9 @@ class ChatView : Control {
         if (e.Button != MouseButtons.Right) return;
         Item it = items.FirstOrDefault(x => Bubble(x).Contains(e.Location));
         if (it == null) return;
-        ContextMenuStrip cm = new ContextMenuStrip {
+        // Each right-click builds a new menu, so the previous one, closed by now, is released first.
+        if (menu != null) { menu.Dispose(); menu.Font.Dispose(); }
+        ContextMenuStrip cm = menu = new ContextMenuStrip {
             Renderer = new ToolStripProfessionalRenderer(new DarkColors()), ShowImageMargin = false,
             BackColor = Theme.Card, Font = Theme.F(400, 14f)
         };
