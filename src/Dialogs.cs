@@ -137,7 +137,6 @@ class UpdateDialog : DarkForm
         ClientSize = new Size(W, top + 46 + 28);
     }
 
-
     protected override bool ProcessCmdKey(ref Message m, Keys keyData)
     {
         if (keyData == Keys.Escape) { DialogResult = DialogResult.Cancel; Close(); return true; }
